@@ -92,11 +92,11 @@ static class EnginesCommand
             table.Add((package.Id, status, version, size));
         }
         // Widths include the header row. The size column comes last and is not padded.
-        var idWidth = table.Max(l => l.Id.Length);
-        var statusWidth = table.Max(l => l.Status.Length);
-        var versionWidth = table.Max(l => l.Version.Length);
-        foreach (var (i, s, v, z) in table)
-            output.WriteLine($"{i.PadRight(idWidth)}  {s.PadRight(statusWidth)}  {v.PadRight(versionWidth)}  {z}");
+        var idWidth = table.Max(row => row.Id.Length);
+        var statusWidth = table.Max(row => row.Status.Length);
+        var versionWidth = table.Max(row => row.Version.Length);
+        foreach (var (id, status, version, size) in table)
+            output.WriteLine($"{id.PadRight(idWidth)}  {status.PadRight(statusWidth)}  {version.PadRight(versionWidth)}  {size}");
         output.WriteLine();
         output.WriteLine("Install one with: filee engines install <id>");
         output.WriteLine("Without internet: 'filee engines download <id> -o <folder>' on another computer, then 'filee engines install <id> --from <folder>' here.");
